@@ -19,13 +19,12 @@ public record Server(ServerAddress Address);
 public class FileSpec(DepotPath depotPath, PathSpec clientPath, LocalPath localPath, VersionRange version)
 {
     public DepotPath DepotPath = depotPath;
-    public PathSpec ClientPath = clientPath;
     public LocalPath LocalPath = localPath;
     public VersionRange Version = version;
 
     public FileSpec() : this(null, null, null, null) { }
 
-    public FileSpec StripVersion() => new FileSpec(DepotPath, null, LocalPath, null);
+    public FileSpec StripVersion() => new FileSpec(DepotPath, clientPath, LocalPath, null);
 }
 
 public enum FileAction { None, Add, Edit, Delete, MoveAdd, MoveDelete }
@@ -72,7 +71,6 @@ public class GetFileHistoryCmdOptions : Options
 {
     public GetFileHistoryCmdOptions(GetFileHistoryCmdFlags flags, int changelistId, int maxItems)
     {
-        Set(flags == GetFileHistoryCmdFlags.IncludeInherited, "-i");
         Set(changelistId > 0, "-c", changelistId);
         Set(maxItems > 0, "-m", maxItems);
     }
