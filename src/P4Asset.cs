@@ -154,7 +154,7 @@ namespace Solvitra.AssetManager.P4API
 
             if (lockAsset)
             {
-                this.RunWithRetry(() => this.P4AssetManager.Client.LockFiles(new Options(), new[] { this.FileSpec }), $"Could lock {this.DepotPath}");
+                this.RunWithRetry(() => this.P4AssetManager.Client.LockFiles(new Options(), new[] { this.FileSpec }), $"Could not lock {this.DepotPath}");
             }
 
             return true;
@@ -196,7 +196,7 @@ namespace Solvitra.AssetManager.P4API
 
         public bool MarkForAdd(string type)
         {
-            this.RunWithRetry(() => this.ChangeList.MarkAssetForAdd(LocalPath, type), $"Could not mark {this.DepotPath} for add as {type}");
+            this.RunWithRetry(() => (this.ChangeList ?? new P4ChangeList(new Changelist(), this.P4AssetManager)).MarkAssetForAdd(LocalPath, type), $"Could not mark {this.DepotPath} for add as {type}");
             return true;
         }
 

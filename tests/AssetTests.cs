@@ -110,6 +110,9 @@ public class AssetTests
         var plain = this.NewFile("b.txt");
         plain.MarkForAdd();
         Assert.Equal(FileStatus.MarkedForAdd, plain.FileStatus);
+        var loose = this.NewFile("d.txt");
+        loose.MarkForAdd("text");
+        Assert.Equal(FileStatus.MarkedForAdd, loose.FileStatus);
         var number = this.NewChangeList();
         var typed = this.NewFile("c.txt");
         typed.ChangeList = _manager.ChangeLists[number];
