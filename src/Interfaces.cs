@@ -12,7 +12,7 @@ namespace Solvitra.AssetManager.Interfaces
         int Revision { get; set; }
         string LocalPath { get; set; }
         FileStatus FileStatus { get; }
-        IList<RevisionInfo> GetHistory(int maxHistoryLength = 100, int latestChangelist = 0, int oldestRevision = 0, int newestRevision = 2147483647);
+        IList<RevisionInfo> GetHistory(int maxHistoryLength = 100, int latestChangelist = 0, int oldestRevision = 0, int newestRevision = int.MaxValue);
         RevisionInfo GetRevisionInfo(int revision = 0);
         bool Checkout(bool lockAsset);
         bool GetLatest(bool force);

@@ -117,7 +117,7 @@ namespace Solvitra.AssetManager.P4API
             _changeList = changelist;
         }
 
-        public IList<RevisionInfo> GetHistory(int maxHistoryLength = 100, int latestChangelist = 0, int oldestRevision = 0, int newestRevision = 2147483647)
+        public IList<RevisionInfo> GetHistory(int maxHistoryLength = 100, int latestChangelist = 0, int oldestRevision = 0, int newestRevision = int.MaxValue)
         {
             // Any version on the spec is dropped so that only the range set on the next line
             // limits the history.
