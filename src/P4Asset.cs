@@ -53,7 +53,7 @@ namespace Solvitra.AssetManager.P4API
                 // are empty the two getters call each other without end.
                 if (string.IsNullOrEmpty(_depotPath))
                 {
-                    return LocalPath.ToDepotPath(this.AssetManager as P4AssetManager);
+                    return LocalPath.ToDepotPath(this.P4AssetManager);
                 }
                 return _depotPath;
             }
@@ -70,7 +70,7 @@ namespace Solvitra.AssetManager.P4API
             {
                 if (string.IsNullOrEmpty(_localPath))
                 {
-                    return DepotPath.ToLocalPath(this.AssetManager as P4AssetManager);
+                    return DepotPath.ToLocalPath(this.P4AssetManager);
                 }
                 return _localPath;
             }
