@@ -177,8 +177,7 @@ namespace Solvitra.AssetManager.P4API
             // than reporting false.
             if (!IO.File.Exists(this.LocalPath))
                 throw new IO.FileNotFoundException(this.LocalPath);
-            var fileInfo = new FileInfo(this.LocalPath);
-            return fileInfo.IsReadOnly;
+            return new FileInfo(this.LocalPath).IsReadOnly;
         }
 
         public bool Lock()
